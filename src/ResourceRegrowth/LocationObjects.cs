@@ -974,7 +974,7 @@ internal class LocationObjects
 		{
 			return false;
 		}
-		if (!breakable.TryGetValue(prefab, out var breakable))
+		if (!this.breakable.TryGetValue(prefab, out var breakable))
 		{
 			var prefabObject = ZNetScene.instance.GetPrefab(prefab);
 			breakable = this.breakable[prefab] = (bool)prefabObject && !excluded.Contains(prefab) && Breakable(prefabObject);

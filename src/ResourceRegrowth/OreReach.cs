@@ -186,7 +186,7 @@ namespace ResourceRegrowth
 			return true;
 		}
 
-		public enum Result { Measured, Waiting, Failed }
+		public enum Result { Done, Waiting, Failed }
 
 		/// <summary>
 		/// Set to false at the start of Measure and to true by Bound, so after a measure it says
@@ -218,7 +218,7 @@ namespace ResourceRegrowth
 			Result missing = Near(position);
 			// Waiting while some nearby location's terms are still being read, Failed if one could
 			// not be read. Either way the measure is left for a later call.
-			if (missing != Result.Measured) return missing;
+			if (missing != Result.Done) return missing;
 			bool fractured = zdo.GetPrefab() == shape.FracturedHash;
 			// A saved per-axis scale wins. Otherwise a saved uniform scale is used, and failing
 			// that, the prefab's own root scale for whole or fractured.
@@ -358,7 +358,7 @@ namespace ResourceRegrowth
 				foreach (Vector3 point in world)
 					room = Mathf.Min(room, Read(grounds, fromX, fromZ, cols, rows, point.x, point.z) - underGround - point.y);
 			}
-			return Result.Measured;
+			return Result.Done;
 		}
 
 		// The locations' floor over a grid around the given box, with a vertex to
@@ -882,7 +882,7 @@ namespace ResourceRegrowth
 					near.Add(location);
 				}
 			if (waiting) return Result.Waiting;
-			return failed ? Result.Failed : Result.Measured;
+			return failed ? Result.Failed : Result.Done;
 		}
 
 		private static ZDO Proxy(Vector2s zone)
