@@ -29,8 +29,8 @@ namespace ResourceRegrowth
         private LocationObjects objects;
         private HashSet<int> piecePrefabs, holders;
         private Coroutine pass;
+        private bool passing, passSoon;
         private float nextPass;
-        private bool passSoon;
 
         private void Awake()
         {
@@ -48,9 +48,10 @@ namespace ResourceRegrowth
             else if (!world && state != null) End();
             if (state == null) return;
             OreDeposits.Work();
-            if (pass == null && (passSoon || Time.time >= nextPass))
+            if (!passing && (passSoon || Time.time >= nextPass))
             {
                 passSoon = false;
+                passing = true;
                 pass = StartCoroutine(Pass());
             }
         }
@@ -70,8 +71,8 @@ namespace ResourceRegrowth
 
         private void End()
         {
-            if (pass != null) StopCoroutine(pass);
-            pass = null;
+            if (passing) StopCoroutine(pass);
+            passing = false;
             OreDeposits.Stop();
             state.Save();
             state = null;
@@ -104,7 +105,7 @@ namespace ResourceRegrowth
         {
             var run = Regrowth.Pass(settings, state, objects, piecePrefabs, holders);
             while (run.MoveNext()) yield return null;
-            pass = null;
+            passing = false;
             nextPass = Time.time + PassInterval;
         }
     }

@@ -173,7 +173,7 @@ public static class GameWorld
         Make("Terrain", zones.m_zonePrefab.transform).AddComponent<Heightmap>();
         zones.m_locationProxyPrefab = proxy;
         zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = copper, m_min = 2, m_max = 3 });
-        zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = silver, m_groundOffset = -1f });
+        zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = silver, m_groundOffset = -3f });
         zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = "Ruin", m_prefab = new SoftReference<GameObject>(ruin), m_quantity = 2 });
         zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = "Crypt", m_prefab = new SoftReference<GameObject>(crypt), m_exteriorRadius = 32f });
     }
