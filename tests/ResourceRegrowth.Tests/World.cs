@@ -36,11 +36,24 @@ namespace ResourceRegrowth.Tests
             return this;
         }
 
+        /// <summary>The player goes there.</summary>
+        public World Player(Vector3 at) => Run(FormattableString.Invariant($"player {at.x} {at.z}"));
+
+        /// <summary>Where each location of the name stands, in the order of their zones.</summary>
+        public static List<ZoneSystem.LocationInstance> Locations(string name) => ZoneSystem.instance.m_locationInstances.Values
+            .Where(l => l.m_location.m_prefabName == name).OrderBy(l => l.m_position.x).ThenBy(l => l.m_position.z).ToList();
+
         public string Said => console.ToString();
         public string Logged(string part) => Log.LastOrDefault(line => line.Contains(part));
 
         public static List<ZDO> All(string prefab) =>
             ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToList();
+
+        /// <summary>Those within the radius of the point on the ground plane.</summary>
+        public static List<ZDO> Near(string prefab, Vector3 at, float radius = 10f) =>
+            All(prefab).Where(z => Flat(z.GetPosition() - at) <= radius).ToList();
+
+        public static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
 
         /// <summary>The world closed and the mod unloaded; the folder stays for a restart.</summary>
         public void Close()

@@ -1,0 +1,60 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace ResourceRegrowth.Tests
+{
+    public class LocationTests
+    {
+        /// <summary>The player leaves for long enough; each zone near the start keeps its time from a pass.</summary>
+        private static void LeaveForDays(World world) =>
+            world.Run("player 0 0", "wait 6", "player 1000 1000", "days 2", "wait 6");
+
+        [Fact]
+        public void MissingWantedObjectsArePutBackUnlessTheirSupportIsGoneOrRemainsLie()
+        {
+            using var world = new World();
+            world.Run("player 0 0", "set LocationObjects.Prefabs statue,lantern,urn", "set General.RegrowDays 1");
+            var ruins = World.Locations("Ruin");
+            Vector3 first = ruins[0].m_position, second = ruins[1].m_position, crypt = World.Locations("Crypt")[0].m_position;
+            int urns = World.Near("urn", crypt, 40f).Count;
+            world.Player(first).Run("take statue", "take statue_broken", "take wood_floor", "take lantern", "build wood_floor");
+            world.Player(second).Run("take statue", "build wood_floor");
+            world.Player(crypt).Run("take urn 40", "build wood_floor");
+
+            LeaveForDays(world);
+            Assert.Single(World.Near("statue", first));
+            Assert.Empty(World.Near("lantern", first));
+            Assert.Empty(World.Near("statue", second));
+            Assert.Equal(urns, World.Near("urn", crypt, 40f).Count);
+            Assert.Contains($"{1 + urns} object(s) put back in 3 zone(s)", world.Logged("Regrowth pass"));
+        }
+
+        [Fact]
+        public void ListedLocationsPutBackTheirBreakablesButNotExcludedOnes()
+        {
+            using var world = new World();
+            world.Run("player 0 0", "set LocationObjects.Locations Ru*", "set LocationObjects.Exclude boulder", "set General.RegrowDays 1");
+            Vector3 ruin = World.Locations("Ruin")[0].m_position;
+            world.Player(ruin).Run("take chest", "take boulder", "build wood_floor");
+
+            LeaveForDays(world);
+            Assert.Single(World.Near("chest", ruin));
+            Assert.Empty(World.Near("boulder", ruin));
+        }
+
+        [Fact]
+        public void DoorsGeneratorsPlacedArePutBack()
+        {
+            using var world = new World();
+            world.Run("player 0 0", "set LocationObjects.Prefabs crypt_door", "set General.RegrowDays 1", "wait 6");
+            Vector3 crypt = World.Locations("Crypt")[0].m_position;
+            var doors = World.Near("crypt_door", crypt, 40f).Select(d => d.GetPosition()).ToList();
+            world.Player(crypt).Run("take crypt_door 40", "build wood_floor");
+
+            LeaveForDays(world);
+            Assert.Equal(doors.Count, World.Near("crypt_door", crypt, 40f).Count);
+            Assert.All(doors, at => Assert.Contains(World.All("crypt_door"), d => (d.GetPosition() - at).magnitude < 0.01f));
+        }
+    }
+}
