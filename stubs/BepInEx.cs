@@ -61,9 +61,6 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Write($"[{level,-7}:{SourceName,10}] {data}");
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -139,8 +136,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[string section, string key] =>
             entries.FirstOrDefault(e => e.Section == section && e.Key == key)
             ?? throw new KeyNotFoundException($"No setting {section}.{key}");
-
-        public IEnumerable<ConfigEntryBase> Entries => entries;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -113,9 +113,6 @@ namespace UnityEngine
             if (worldPositionStays) { position = at; rotation = turn; }
         }
 
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -169,7 +166,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine coroutine) => coroutines.Remove(coroutine);
-        public void StopAllCoroutines() => coroutines.Clear();
     }
 
     /// <summary>
@@ -215,7 +211,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             behaviours.RemoveAll(b => !b);
             foreach (MonoBehaviour behaviour in behaviours.ToList())
                 if (behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy) Call(behaviour, "Update");
@@ -231,7 +226,6 @@ namespace UnityEngine
         private static readonly Stopwatch real = Stopwatch.StartNew();
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)real.Elapsed.TotalSeconds;
     }
 

@@ -28,10 +28,7 @@ public class FloatingTerrain : MonoBehaviour { }
 public class Character : MonoBehaviour { }
 public class SnapToGround : MonoBehaviour { public float m_offset; }
 
-public class Container : MonoBehaviour
-{
-    public int m_width = 4, m_height = 2;
-}
+public class Container : MonoBehaviour { }
 
 public class PickableItem : MonoBehaviour
 {
@@ -56,7 +53,6 @@ public class ItemDrop : MonoBehaviour
         /// <summary>True once the item has been in a player's hands.</summary>
         public bool m_pickedUp;
         public Vector2i m_gridPos;
-        public GameObject m_dropPrefab;
     }
 
     public ItemData m_itemData = new ItemData();
@@ -146,9 +142,7 @@ public class Inventory
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public readonly List<GameObject> m_items = new List<GameObject>();
     private void Awake() => instance = this;
-    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
     public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
 }
 

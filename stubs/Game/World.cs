@@ -19,11 +19,11 @@ public static class GameWorld
         WorldGenerator.instance = new WorldGenerator(seed);
         Root.AddComponent<EnvMan>();
         Root.AddComponent<Game>();
-        ObjectDB objects = Root.AddComponent<ObjectDB>();
+        Root.AddComponent<ObjectDB>();
         ZNetScene scene = Root.AddComponent<ZNetScene>();
         DungeonDB rooms = Root.AddComponent<DungeonDB>();
         ZoneSystem zones = Root.AddComponent<ZoneSystem>();
-        Fill(scene, zones, rooms, objects);
+        Fill(scene, zones, rooms);
         ZNet net = Root.AddComponent<ZNet>();
         net.m_worldName = name;
         net.m_worldFolder = folder;
@@ -107,7 +107,7 @@ public static class GameWorld
         return go;
     }
 
-    private static void Fill(ZNetScene scene, ZoneSystem zones, DungeonDB rooms, ObjectDB objects)
+    private static void Fill(ZNetScene scene, ZoneSystem zones, DungeonDB rooms)
     {
         GameObject copperFrac = Fractured("rock4_copper_frac",
             (new Vector3(-1f, 0.75f, -1f), new Vector3(1f, 0.75f, 1f)), (new Vector3(1f, 0.75f, -1f), new Vector3(1f, 0.75f, 1f)),
@@ -122,8 +122,7 @@ public static class GameWorld
         GameObject floor = Piece("wood_floor");
         GameObject chest = Chest();
         GameObject coins = Net("coins");
-        coins.AddComponent<ItemDrop>().m_itemData = new ItemDrop.ItemData { m_name = "coins", m_dropPrefab = coins };
-        objects.m_items.Add(coins);
+        coins.AddComponent<ItemDrop>().m_itemData = new ItemDrop.ItemData { m_name = "coins" };
         GameObject statueBroken = Net("statue_broken");
         GameObject statue = Destructible("statue", statueBroken);
         statue.AddComponent<SnapToGround>();

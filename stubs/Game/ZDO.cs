@@ -181,7 +181,6 @@ public class ZDOMan
     /// <summary>Zones from -256 to 255 on each axis; a list is made when a ZDO first stands there.</summary>
     public readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[SectorsAcross * SectorsAcross];
     public uint m_nextUid = 1;
-    private readonly HashSet<Vector2s> dirtySectors = new HashSet<Vector2s>();
 
     public ZDOMan() { instance = this; }
 
@@ -209,7 +208,8 @@ public class ZDOMan
         zdo.Valid = false;
     }
 
-    public void SetDirtySector(ZDO zdo) => dirtySectors.Add(zdo.GetSector());
+    /// <summary>No client is connected here to be sent the sector's changes.</summary>
+    public void SetDirtySector(ZDO zdo) { }
 
     internal void Moved(ZDO zdo)
     {

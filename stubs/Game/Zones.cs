@@ -70,8 +70,6 @@ public class ZoneSystem : MonoBehaviour
     public static SectorIndex SectorToIndex(Vector2s zone) =>
         new SectorIndex { Sector = ((zone.y + SectorsAcross / 2) & (SectorsAcross - 1)) * SectorsAcross + ((zone.x + SectorsAcross / 2) & (SectorsAcross - 1)) };
 
-    public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
-
     /// <summary>The zones around each player that are not generated yet are generated.</summary>
     private void Update()
     {
