@@ -59,13 +59,16 @@ namespace ResourceRegrowth
             }
 
             OreDeposits.Collected(deposits, builds);
-            int layouts = 0;
+            int layouts = 0, slotsBefore = objects.SlotCount;
             IEnumerator refresh = objects.Refresh(sources, count => layouts += count);
             while (refresh.MoveNext()) yield return null;
             foreach (ZDO door in doors)
                 if (door.Valid) objects.AddDoor(door.GetPrefab(), door.GetPosition(), door.GetRotation());
 
-            int reset = 0, putBack = 0;
+            // What is present was looked for where slots were known as the walk began: with slots
+            // new since, putting back waits for the next pass.
+            bool known = objects.SlotCount == slotsBefore;
+            int reset = 0, putBack = 0, keptZones = 0;
             double regrow = settings.RegrowDays.Value * (double)EnvMan.instance.m_dayLengthSec;
             var due = settings.RegrowDays.Value < 0 ? new List<Vector2s>()
                 : state.ZoneTimes.Where(pair => !loaded.Contains(pair.Key) && now - pair.Value >= regrow).Select(pair => pair.Key).ToList();
@@ -77,7 +80,10 @@ namespace ResourceRegrowth
                     reset++;
                     if (!dry) ZoneReset.Active.Reset(zone);
                 }
+                else if (!known) continue;
                 else
+                {
+                    keptZones++;
                     foreach (LocationObjects.Slot slot in slots[zone])
                     {
                         GameObject prefab = ZNetScene.instance.GetPrefab(slot.prefab);
@@ -89,13 +95,14 @@ namespace ResourceRegrowth
                         if (slot.snaps) at.y = ZoneSystem.instance.GetGroundHeight(at) + slot.snapOffset;
                         Note(present, zone, LocationObjects.Create(slot.prefab, at, slot.rotation, slot.scale));
                     }
+                }
                 if (!dry) state.ZoneTimes.Remove(zone);
             }
 
             string would = dry ? " would be" : "";
             RegrowthPlugin.Log.LogInfo((dry ? "Dry run: " : "") + $"Regrowth pass: {read} objects read, {sources.Count} places ({layouts} layout(s) read now,"
                 + $" {objects.SlotCount} objects known in {objects.SourceCount}); {reset} zone(s){would} reset, {putBack} object(s){would} put back"
-                + $" in {due.Count - reset} zone(s) left alone for {settings.RegrowDays.Value:0.##} day(s).");
+                + $" in {keptZones} zone(s) left alone for {settings.RegrowDays.Value:0.##} day(s).");
             state.Save();
         }
 

@@ -56,5 +56,23 @@ namespace ResourceRegrowth.Tests
             Assert.Equal(doors.Count, World.Near("crypt_door", crypt, 40f).Count);
             Assert.All(doors, at => Assert.Contains(World.All("crypt_door"), d => (d.GetPosition() - at).magnitude < 0.01f));
         }
+
+        [Fact]
+        public void NothingIsPutBackTwiceByAPassThatReadsLayoutsFirst()
+        {
+            string folder;
+            Vector3 ruin;
+            using (var first = new World())
+            {
+                folder = first.Folder;
+                first.Run("player 0 0", "set LocationObjects.Prefabs statue", "set General.RegrowDays 1");
+                ruin = World.Locations("Ruin")[0].m_position;
+                first.Player(ruin).Run("build wood_floor", "player 0 0", "wait 6", "player 1000 1000");
+            }
+            // The first pass after a restart reads the layouts while the zone is already due.
+            using var world = new World(folder: folder);
+            world.Run("days 2", "wait 6");
+            Assert.Single(World.Near("statue", ruin));
+        }
     }
 }
