@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using BepInEx;
 using UnityEngine;
+using static System.FormattableString;
 
 namespace ResourceRegrowth
 {
@@ -46,15 +47,13 @@ namespace ResourceRegrowth
 
         public void Save()
         {
-            var lines = new List<string> { FormattableString($"CopperRaised {CopperRaised:R}") };
+            var lines = new List<string> { Invariant($"CopperRaised {CopperRaised:R}") };
             foreach (var pair in ZoneTimes)
-                lines.Add(FormattableString($"zone {pair.Key.x} {pair.Key.y} {pair.Value:R}"));
+                lines.Add(Invariant($"zone {pair.Key.x} {pair.Key.y} {pair.Value:R}"));
             foreach (var pair in Rotations)
-                lines.Add(FormattableString($"rotation {pair.Key.zone.x} {pair.Key.zone.y} {pair.Key.location} {pair.Value.x:R} {pair.Value.y:R} {pair.Value.z:R} {pair.Value.w:R}"));
+                lines.Add(Invariant($"rotation {pair.Key.zone.x} {pair.Key.zone.y} {pair.Key.location} {pair.Value.x:R} {pair.Value.y:R} {pair.Value.z:R} {pair.Value.w:R}"));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, lines);
         }
-
-        private static string FormattableString(System.FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
     }
 }
