@@ -31,7 +31,7 @@ namespace ResourceRegrowth
                 string[] v = line.Split(' ');
                 switch (v[0])
                 {
-                    case "CopperRaised": state.CopperRaised = float.Parse(v[1], CultureInfo.InvariantCulture); break;
+                    case "CopperRaised": state.CopperRaised = Number(v[1]); break;
                     case "zone": state.ZoneTimes[Zone(v)] = double.Parse(v[3], CultureInfo.InvariantCulture); break;
                     case "rotation":
                         state.Rotations[(Zone(v), int.Parse(v[3], CultureInfo.InvariantCulture))] = new Quaternion(
