@@ -44,6 +44,8 @@ namespace ResourceRegrowth.Tests
             .Where(l => l.m_location.m_prefabName == name).OrderBy(l => l.m_position.x).ThenBy(l => l.m_position.z).ToList();
 
 
+        public string Logged(string part) => Log.LastOrDefault(line => line.Contains(part));
+
         public static List<ZDO> All(string prefab) =>
             ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToList();
 
