@@ -43,7 +43,6 @@ namespace ResourceRegrowth.Tests
         public static List<ZoneSystem.LocationInstance> Locations(string name) => ZoneSystem.instance.m_locationInstances.Values
             .Where(l => l.m_location.m_prefabName == name).OrderBy(l => l.m_position.x).ThenBy(l => l.m_position.z).ToList();
 
-
         public string Logged(string part) => Log.LastOrDefault(line => line.Contains(part));
 
         public static List<ZDO> All(string prefab) =>
