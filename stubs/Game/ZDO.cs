@@ -112,7 +112,6 @@ public class ZDO
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(ints, hash, value);
     public void Set(int hash, long value) => Put(longs, hash, value);
     public void Set(int hash, bool value) => Put(ints, hash, value ? 1 : 0);
-    public void Set(int hash, string value) => Put(strings, hash, value);
     public void Set(int hash, Vector3 value) => Put(vectors, hash, value);
     public void Set(int hash, byte[] value) => Put(arrays, hash, value);
 
@@ -173,8 +172,9 @@ public class ZDO
 public class ZDOMan
 {
     public static ZDOMan instance;
-    private static readonly long session = DateTime.UtcNow.Ticks & 0x7FFFFFFFFFFF;
-    public static long GetSessionID() => session;
+    /// <summary>Each world opened has a session of its own, as each start of the game has.</summary>
+    private readonly long session = DateTime.UtcNow.Ticks & 0x7FFFFFFFFFFF;
+    public static long GetSessionID() => instance.session;
 
     private const int SectorsAcross = 512;
     public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -263,7 +263,6 @@ public class ZPackage
     }
 
     public void Write(int v) => writer.Write(v);
-    public void Write(float v) => writer.Write(v);
     public void Write(bool v) => writer.Write(v);
     public void Write(string v) => writer.Write(v);
     public int ReadInt() => reader.ReadInt32();
