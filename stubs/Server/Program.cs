@@ -14,7 +14,7 @@ public static class Server
 {
     private const float FrameSeconds = 1f;
     public static BaseUnityPlugin Plugin { get; private set; }
-    private static readonly ZNetPeer player = new ZNetPeer { m_playerName = "player", m_uid = 1 };
+    private static readonly ZNetPeer player = new ZNetPeer { m_uid = 1 };
 
     public static int Main(string[] args)
     {
@@ -88,6 +88,7 @@ public static class Server
                 Frames.Step(FrameSeconds);
                 break;
             case "leave":
+                ZNet.instance.m_peers.Remove(player);
                 break;
             case "take":
                 Take(c[1], c.Length > 2 ? Number(c[2]) : 10f);
@@ -105,7 +106,7 @@ public static class Server
                 drop.Set(ZDOVars.s_itemData, ItemDrop.Save(new ItemDrop.ItemData { m_name = c[1], m_pickedUp = true }));
                 Console.WriteLine($"{c[1]} dropped at {drop.GetPosition()}");
                 break;
-            case "set":
+            case "set" when c[1].Contains('.'):
                 int dot = c[1].IndexOf('.');
                 Plugin.Config[c[1].Substring(0, dot), c[1].Substring(dot + 1)].SetSerializedValue(string.Join(" ", c.Skip(2)));
                 Frames.Step(FrameSeconds);
