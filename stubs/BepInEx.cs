@@ -90,10 +90,9 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
         public override Type SettingType => typeof(T);
 
-        /// <summary>Setting another value saves the file and tells both the entry's and the file's listeners.</summary>
+        /// <summary>Setting another value saves the file and tells the file's listeners.</summary>
         public T Value
         {
             get => value;
@@ -102,7 +101,6 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
                 File.Changed(this);
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -123,7 +121,7 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         private readonly Dictionary<(string, string), string> read = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string path, bool saveOnInit)

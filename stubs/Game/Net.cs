@@ -14,7 +14,6 @@ public struct SimulationDistance
 
 public class ZNetPeer
 {
-    public string m_playerName;
     public long m_uid;
     public Vector3 m_refPos;
     public Vector3 GetRefPos() => m_refPos;

@@ -335,7 +335,7 @@ public class WorldGenerator
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { None = 0, Meadows = 1, Mountain = 4 }
 
     public int m_width = 64;
     public float m_scale = 1f;
