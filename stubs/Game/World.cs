@@ -137,14 +137,14 @@ public static class GameWorld
         foreach (GameObject prefab in new[] { copper, copperFrac, silver, silverFrac, proxy, floor, chest, coins, statue, statueBroken, vase, lantern, boulder, urn, door, generator })
             scene.AddPrefab(prefab);
 
-        // The ruin: a statue on the ground, a vase that is there half the time, a lantern on a
+        // The ruin: a statue that snaps from 3 m up to the ground, a vase that is there half the time, a lantern on a
         // floor, a chest and a boulder, on ground levelled around it.
         GameObject ruin = Make("Ruin");
         ruin.AddComponent<Location>().m_biome = Heightmap.Biome.Meadows;
         TerrainModifier level = Make("level", ruin.transform).AddComponent<TerrainModifier>();
         level.m_level = true;
         level.m_levelRadius = 9f;
-        Destructible("statue", statueBroken, ruin.transform, new Vector3(0f, 0f, 6f)).AddComponent<SnapToGround>();
+        Destructible("statue", statueBroken, ruin.transform, new Vector3(0f, 3f, 6f)).AddComponent<SnapToGround>();
         GameObject randomVase = Destructible("vase", null, ruin.transform, new Vector3(-3f, 0f, -3f));
         randomVase.AddComponent<Rigidbody>();
         randomVase.AddComponent<RandomSpawn>();

@@ -132,9 +132,9 @@ public class ZoneSystem : MonoBehaviour
             if (location.m_location != null && !location.m_placed)
             {
                 var rotation = Quaternion.Euler(0f, Random.Range(0, 16) * 22.5f, 0f);
-                SpawnLocation(location.m_location, ZoneSeed(zoneID), location.m_position, rotation, mode);
                 location.m_placed = true;
                 m_locationInstances[zoneID] = location;
+                SpawnLocation(location.m_location, ZoneSeed(zoneID), location.m_position, rotation, mode);
             }
         }
         m_generatedZones.Add(zoneID);
@@ -178,7 +178,7 @@ public class ZoneSystem : MonoBehaviour
 
     /// <summary>
     /// Makes a ZDO for each network view of the asset that its random parts, rolled from the
-    /// seed, leave active; then turns them back as they were.
+    /// seed, leave active, one that snaps to the ground standing on it; then turns them back as they were.
     /// </summary>
     internal static List<(ZNetView, ZDO)> Roll(GameObject asset, int seed, Func<Vector3, Vector3> place,
         Func<Quaternion, Quaternion> turn, Location location, DungeonGenerator generator)
@@ -198,7 +198,9 @@ public class ZoneSystem : MonoBehaviour
             foreach (RandomObject random in objects) random.Randomize(place(random.transform.position), location, generator);
             foreach (ZNetView view in Utils.GetEnabledComponentsInChildren<ZNetView>(asset))
             {
-                ZDO zdo = Create(view, place(view.transform.position), turn(view.transform.rotation));
+                Vector3 at = place(view.transform.position);
+                if (view.GetComponent<SnapToGround>() is SnapToGround snap) at.y = ZoneSystem.instance.GetGroundHeight(at) + snap.m_offset;
+                ZDO zdo = Create(view, at, turn(view.transform.rotation));
                 if (view.m_syncInitialScale && view.transform.localScale != Vector3.one) zdo.Set(ZDOVars.s_scaleHash, view.transform.localScale);
                 made.Add((view, zdo));
             }
