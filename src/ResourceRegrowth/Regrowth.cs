@@ -26,7 +26,7 @@ namespace ResourceRegrowth
             double now = ZNet.instance.GetTimeSeconds();
             bool dry = settings.DryRun.Value;
             var loaded = Loaded();
-            foreach (Vector2s zone in loaded) state.ZoneTimes[zone] = now;
+            foreach (Vector2s zone in loaded.Where(ZoneSystem.instance.m_generatedZones.Contains)) state.ZoneTimes[zone] = now;
 
             var sources = new List<ZDO>();
             var deposits = new List<ZDOID>();

@@ -15,8 +15,10 @@ namespace ResourceRegrowth.Tests
             using var world = new World();
             world.Run("player 0 0", "set General.RegrowDays 1", "wait 6");
             var before = Proxies();
+            int generated = ZoneSystem.instance.m_generatedZones.Count;
             world.Run("player 1000 1000", "days 2", "wait 6");
             Assert.Empty(Proxies());
+            Assert.Contains($" {generated} zone(s) reset", world.Logged("Regrowth pass"));
             Assert.DoesNotContain(World.All("rock4_copper"), z => World.Flat(z.GetPosition()) < 150f);
 
             world.Run("player 0 0");
