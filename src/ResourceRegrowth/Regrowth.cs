@@ -59,20 +59,20 @@ namespace ResourceRegrowth
             }
 
             OreDeposits.Collected(deposits, builds);
-            int layouts = 0, slotsBefore = objects.SlotCount;
+            int layouts = 0;
             IEnumerator refresh = objects.Refresh(sources, count => layouts += count);
             while (refresh.MoveNext()) yield return null;
             foreach (ZDO door in doors)
                 if (door.Valid) objects.AddDoor(door.GetPrefab(), door.GetPosition(), door.GetRotation());
 
-            // What is present was looked for where slots were known as the walk began: with slots
-            // new since, putting back waits for the next pass.
-            bool known = objects.SlotCount == slotsBefore;
+            // What is present was looked for where slots were known as the walk began: a zone that
+            // holds slots of places learnt since waits, still due, for the next pass.
             int reset = 0, putBack = 0, keptZones = 0;
             double regrow = settings.RegrowDays.Value * (double)EnvMan.instance.m_dayLengthSec;
             var due = settings.RegrowDays.Value < 0 ? new List<Vector2s>()
                 : state.ZoneTimes.Where(pair => !loaded.Contains(pair.Key) && now - pair.Value >= regrow).Select(pair => pair.Key).ToList();
-            var slots = due.Count == 0 ? null : objects.Sources().SelectMany(source => source.slots).ToLookup(slot => ZoneSystem.GetZone(slot.position));
+            var slots = due.Count == 0 ? null : objects.Sources().SelectMany(source => source.slots, (source, slot) => (source.fresh, slot))
+                .ToLookup(pair => ZoneSystem.GetZone(pair.slot.position));
             foreach (Vector2s zone in due)
             {
                 if (!players.Contains(zone))
@@ -80,19 +80,19 @@ namespace ResourceRegrowth
                     reset++;
                     if (!dry) ZoneReset.Active.Reset(zone);
                 }
-                else if (!known) continue;
+                else if (slots[zone].Any(pair => pair.fresh)) continue;
                 else
                 {
                     keptZones++;
-                    foreach (LocationObjects.Slot slot in slots[zone])
+                    foreach (var (_, slot) in slots[zone])
                     {
                         GameObject prefab = ZNetScene.instance.GetPrefab(slot.prefab);
-                        if (!prefab || Lies(present, slot, LocationObjects.MovesByItself(prefab) ? NearMoving : Near, objects)
+                        Vector3 at = slot.position;
+                        if (slot.snaps) at.y = ZoneSystem.instance.GetGroundHeight(at) + slot.snapOffset;
+                        if (!prefab || Lies(present, slot, at, LocationObjects.MovesByItself(prefab) ? NearMoving : Near, objects)
                             || !LocationObjects.Supported(slot, pieces)) continue;
                         putBack++;
                         if (dry) continue;
-                        Vector3 at = slot.position;
-                        if (slot.snaps) at.y = ZoneSystem.instance.GetGroundHeight(at) + slot.snapOffset;
                         Note(present, zone, LocationObjects.Create(slot.prefab, at, slot.rotation, slot.scale));
                     }
                 }
@@ -127,8 +127,8 @@ namespace ResourceRegrowth
             list.Add(zdo);
         }
 
-        /// <summary>Whether an object of the slot's prefab, or remains, lie within the distance of it.</summary>
-        private static bool Lies(Dictionary<Vector2s, List<ZDO>> present, LocationObjects.Slot slot, float distance, LocationObjects objects)
+        /// <summary>Whether an object of the slot's prefab, or remains, lie within the distance of where it is put back.</summary>
+        private static bool Lies(Dictionary<Vector2s, List<ZDO>> present, LocationObjects.Slot slot, Vector3 at, float distance, LocationObjects objects)
         {
             Vector2s zone = ZoneSystem.GetZone(slot.position);
             for (int y = zone.y - 1; y <= zone.y + 1; y++)
@@ -137,7 +137,7 @@ namespace ResourceRegrowth
                     if (!present.TryGetValue(new Vector2s(x, y), out List<ZDO> list)) continue;
                     foreach (ZDO zdo in list)
                         if (zdo.Valid && (zdo.GetPrefab() == slot.prefab || objects.IsRemains(zdo.GetPrefab()))
-                            && (zdo.GetPosition() - slot.position).sqrMagnitude <= distance * distance)
+                            && (zdo.GetPosition() - at).sqrMagnitude <= distance * distance)
                             return true;
                 }
             return false;

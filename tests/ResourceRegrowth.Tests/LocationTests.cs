@@ -31,6 +31,34 @@ namespace ResourceRegrowth.Tests
         }
 
         [Fact]
+        public void AnObjectThatSnapsToTheGroundIsPutBackOnce()
+        {
+            using var world = new World();
+            world.Run("player 0 0", "set LocationObjects.Prefabs statue", "set General.RegrowDays 1");
+            Vector3 ruin = World.Locations("Ruin")[0].m_position;
+            world.Player(ruin).Run("take statue", "take statue_broken", "build wood_floor");
+
+            LeaveForDays(world);
+            LeaveForDays(world);
+            Assert.Single(World.Near("statue", ruin));
+        }
+
+        [Fact]
+        public void ADueZoneIsPutBackInThePassThatLearnsAPlaceElsewhere()
+        {
+            // With seed 42 the southmost location, a ruin, lies four zones from the northmost.
+            using var world = new World();
+            world.Run("set LocationObjects.Prefabs statue", "set General.RegrowDays 1");
+            var all = ZoneSystem.instance.m_locationInstances.Values.OrderBy(l => l.m_position.z).ToList();
+            Vector3 ruin = all[0].m_position, beyond = all[^1].m_position + new Vector3(0f, 0f, 64f);
+            world.Player(ruin).Run("take statue", "take statue_broken", "build wood_floor", "wait 6");
+
+            world.Player(beyond).Run("days 2", "wait 6");
+            Assert.Single(World.Near("statue", ruin));
+            Assert.Contains("1 layout(s) read now", world.Logged("Regrowth pass"));
+        }
+
+        [Fact]
         public void ListedLocationsPutBackTheirBreakablesButNotExcludedOnes()
         {
             using var world = new World();
