@@ -837,6 +837,7 @@ namespace ResourceRegrowth
 
 		private static MonoBehaviour host;
 		private static Coroutine reader;
+		private static bool readerEnded;
 		private static ZoneSystem.ZoneLocation reading;
 		private static int readCount, readFailed;
 		private static double readMilliseconds;
@@ -910,7 +911,14 @@ namespace ResourceRegrowth
 			toRead.Enqueue(location);
 			// Only one reader runs at a time. A location asked for while it runs joins its queue,
 			// and once the reader ends, the next Ask starts a new one.
-			if (reader == null && host) reader = host.StartCoroutine(ReadLocations());
+			// A reader that reads its whole queue without yielding has ended before StartCoroutine
+			// returns, and is not kept as the running one.
+			if (reader == null && host)
+			{
+				readerEnded = false;
+				Coroutine started = host.StartCoroutine(ReadLocations());
+				if (!readerEnded) reader = started;
+			}
 		}
 
 		// Every location is asked for again.
@@ -988,6 +996,7 @@ namespace ResourceRegrowth
 				yield return null;
 			}
 			reader = null;
+			readerEnded = true;
 		}
 
 		// The location's level and smooth terms that shape the ground when it is

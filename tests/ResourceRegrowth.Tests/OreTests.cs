@@ -54,6 +54,17 @@ namespace ResourceRegrowth.Tests
         }
 
         [Fact]
+        public void DepositsAreMeasuredWhenTheFirstLocationReadHasNoPrefab()
+        {
+            using var world = new World();
+            world.Run("player 0 0", "player 1000 0");
+            ZoneSystem.instance.m_locations.First(l => l.m_prefabName == "Ruin").m_prefab = default;
+
+            world.Run("set CopperDeposits.OverDeepestHole 12", "wait 1");
+            Assert.NotNull(world.Logged("Copper deposits over the deepest hole (12 m"));
+        }
+
+        [Fact]
         public void SilverIsRaisedNoHigherThanUnderGroundAllows()
         {
             using var world = new World();
