@@ -530,7 +530,7 @@ internal class LocationObjects
 			{
 				AddRemains(prefab.name);
 			}
-			foreach (var zone in ZonesAround(slot.position, 2f))
+			foreach (var zone in ZonesAround(slot.position, Near))
 			{
 				slotZones.Add(zone);
 			}
@@ -1087,7 +1087,7 @@ internal class LocationObjects
 						// A holder supports the part when it lies within 3 units on the ground
 						// plane and at most 0.5 units above it; a floor at y 10.4 under a part at
 						// y 10 counts, one at y 10.6 doesn't.
-						if (difference.magnitude <= 3f && holderAt[j].y <= local.y + 0.5f)
+						if (difference.magnitude <= SupportRadius && holderAt[j].y <= local.y + 0.5f)
 						{
 							supportIndexes.Add(j);
 						}
