@@ -328,12 +328,12 @@ internal class LocationObjects
 		foreach (var item in ZNetScene.instance.m_prefabs)
 		{
 			DungeonGenerator? generator = item ? item.GetComponent<DungeonGenerator>() : null;
-			if ((bool)generator)
+			if (generator)
 			{
 				generatorPrefabs[item.name.GetStableHashCode()] = generator;
 				foreach (var door in generator.m_doorTypes)
 				{
-					if ((bool)door.m_prefab)
+					if (door.m_prefab)
 					{
 						generatorDoors.Add(door.m_prefab.name.GetStableHashCode());
 					}
@@ -430,7 +430,7 @@ internal class LocationObjects
 			foreach (var source in bucket)
 			{
 				var distance = (source.position - position).sqrMagnitude;
-				if (source.generator != 0 && distance < nearestDistance && generatorPrefabs.TryGetValue(source.generator, out var generator) && generator.m_doorTypes.Any((DungeonGenerator.DoorDef type) => (bool)type.m_prefab && type.m_prefab.name.GetStableHashCode() == door))
+				if (source.generator != 0 && distance < nearestDistance && generatorPrefabs.TryGetValue(source.generator, out var generator) && generator.m_doorTypes.Any((DungeonGenerator.DoorDef type) => type.m_prefab && type.m_prefab.name.GetStableHashCode() == door))
 				{
 					nearestDistance = distance;
 					nearest = source;
@@ -526,7 +526,7 @@ internal class LocationObjects
 			// GetPrefab runs only the first time a slot prefab is seen, since HashSet.Add returns
 			// false for repeats.
 			GameObject? prefab = (slotPrefabs.Add(slot.prefab) ? ZNetScene.instance.GetPrefab(slot.prefab) : null);
-			if ((bool)prefab)
+			if (prefab)
 			{
 				AddRemains(prefab.name);
 			}
@@ -569,7 +569,7 @@ internal class LocationObjects
 			treeBase ? treeBase.m_stubPrefab : null
 		})
 		{
-			if ((bool)item && (bool)item.GetComponent<ZNetView>() && !item.GetComponent<ItemDrop>() && !item.GetComponent<Character>())
+			if (item && item.GetComponent<ZNetView>() && !item.GetComponent<ItemDrop>() && !item.GetComponent<Character>())
 			{
 				remains.Add(item.name.GetStableHashCode());
 			}
@@ -584,11 +584,11 @@ internal class LocationObjects
 	private static bool Breakable(GameObject gameObject)
 	{
 		var destructible = gameObject.GetComponent<Destructible>();
-		if ((bool)gameObject.GetComponent<ItemDrop>() || (bool)gameObject.GetComponent<Pickable>() || (bool)gameObject.GetComponent<PickableItem>() || (bool)gameObject.GetComponent<CreatureSpawner>() || (bool)gameObject.GetComponent<RandomFlyingBird>() || ((bool)destructible && destructible.m_ttl > 0f))
+		if (gameObject.GetComponent<ItemDrop>() || gameObject.GetComponent<Pickable>() || gameObject.GetComponent<PickableItem>() || gameObject.GetComponent<CreatureSpawner>() || gameObject.GetComponent<RandomFlyingBird>() || (destructible && destructible.m_ttl > 0f))
 		{
 			return false;
 		}
-		return (bool)gameObject.GetComponent<WearNTear>() || (bool)destructible || (bool)gameObject.GetComponent<MineRock>() || (bool)gameObject.GetComponent<MineRock5>() || (bool)gameObject.GetComponent<TreeBase>() || (bool)gameObject.GetComponent<TreeLog>();
+		return gameObject.GetComponent<WearNTear>() || destructible || gameObject.GetComponent<MineRock>() || gameObject.GetComponent<MineRock5>() || gameObject.GetComponent<TreeBase>() || gameObject.GetComponent<TreeLog>();
 	}
 
 	/// <summary>
@@ -598,7 +598,7 @@ internal class LocationObjects
 	public static bool MovesByItself(GameObject gameObject)
 	{
 		var rigidbody = gameObject.GetComponent<Rigidbody>();
-		return (bool)gameObject.GetComponent<StaticPhysics>() || (bool)gameObject.GetComponent<Floating>() || (bool)gameObject.GetComponent<FloatingTerrain>() || ((bool)rigidbody && !rigidbody.isKinematic);
+		return gameObject.GetComponent<StaticPhysics>() || gameObject.GetComponent<Floating>() || gameObject.GetComponent<FloatingTerrain>() || (rigidbody && !rigidbody.isKinematic);
 	}
 
 	/// <summary>
@@ -977,7 +977,7 @@ internal class LocationObjects
 		if (!this.breakable.TryGetValue(prefab, out var breakable))
 		{
 			var prefabObject = ZNetScene.instance.GetPrefab(prefab);
-			breakable = this.breakable[prefab] = (bool)prefabObject && !excluded.Contains(prefab) && Breakable(prefabObject);
+			breakable = this.breakable[prefab] = prefabObject && !excluded.Contains(prefab) && Breakable(prefabObject);
 		}
 		return breakable;
 	}
@@ -1100,7 +1100,7 @@ internal class LocationObjects
 						prefab = prefabName.GetStableHashCode(),
 						local = local,
 						rotation = view.gameObject.transform.rotation,
-						snaps = ((bool)snapTo),
+						snaps = snapTo,
 						snapOffset = (snapTo ? snapTo.m_offset : 0f),
 						scale = ((view.m_syncInitialScale && view.transform.localScale != Vector3.one) ? view.transform.localScale : Vector3.zero),
 						supports = supportIndexes.Select((int j) => holders[j]).ToArray(),
@@ -1290,7 +1290,7 @@ internal class LocationObjects
 			zdo.Set(ZDOVars.s_scaleHash, scale);
 		}
 		RollItem(prefab, zdo);
-		if ((bool)prefab.GetComponent<WearNTear>())
+		if (prefab.GetComponent<WearNTear>())
 		{
 			zdo.Set(ZDOVars.s_preSnow, true);
 		}
@@ -1306,7 +1306,7 @@ internal class LocationObjects
 	private static void RollItem(GameObject prefab, ZDO zdo)
 	{
 		var pickable = prefab.GetComponent<PickableItem>();
-		if (!pickable || (bool)pickable.m_itemPrefab || pickable.m_randomItemPrefabs.Length == 0)
+		if (!pickable || pickable.m_itemPrefab || pickable.m_randomItemPrefabs.Length == 0)
 		{
 			return;
 		}
@@ -1407,7 +1407,7 @@ internal class LocationObjects
 			finally
 			{
 				Restore(randomSpawns, randomObjects, views);
-				if ((bool)root)
+				if (root)
 				{
 					// The root's biome is put back to the value it had before any roll.
 					root.m_biome = biome;
