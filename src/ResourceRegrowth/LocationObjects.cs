@@ -325,12 +325,12 @@ internal class LocationObjects
 		listedPatterns = locationPatterns.Select((string p) => new Regex("^" + Regex.Escape(p).Replace("\\*", ".*") + "$", RegexOptions.CultureInvariant)).ToList();
 		excluded = new HashSet<int>(excludeNames.Select((string n) => n.GetStableHashCode()));
 		proxyPrefab = ZoneSystem.instance.m_locationProxyPrefab.name.GetStableHashCode();
-		foreach (var item in ZNetScene.instance.m_prefabs)
+		foreach (var prefab in ZNetScene.instance.m_prefabs)
 		{
-			DungeonGenerator? generator = item ? item.GetComponent<DungeonGenerator>() : null;
+			DungeonGenerator? generator = prefab ? prefab.GetComponent<DungeonGenerator>() : null;
 			if (generator)
 			{
-				generatorPrefabs[item.name.GetStableHashCode()] = generator;
+				generatorPrefabs[prefab.name.GetStableHashCode()] = generator;
 				foreach (var door in generator.m_doorTypes)
 				{
 					if (door.m_prefab)
@@ -534,10 +534,10 @@ internal class LocationObjects
 			{
 				slotZones.Add(zone);
 			}
-			var zone2 = ZoneSystem.GetZone(slot.position);
-			if (!sourcesByZone.TryGetValue(zone2, out var bucket))
+			var slotZone = ZoneSystem.GetZone(slot.position);
+			if (!sourcesByZone.TryGetValue(slotZone, out var bucket))
 			{
-				sourcesByZone[zone2] = bucket = new List<Source>();
+				sourcesByZone[slotZone] = bucket = new List<Source>();
 			}
 			// Only this source is appended to any bucket during this loop, so checking the last
 			// entry files it once per zone even when its slots go back and forth between zones.
@@ -563,15 +563,15 @@ internal class LocationObjects
 		}
 		var destructible = prefab.GetComponent<Destructible>();
 		var treeBase = prefab.GetComponent<TreeBase>();
-		foreach (var item in new GameObject?[2]
+		foreach (var leftover in new GameObject?[2]
 		{
 			destructible ? destructible.m_spawnWhenDestroyed : null,
 			treeBase ? treeBase.m_stubPrefab : null
 		})
 		{
-			if (item && item.GetComponent<ZNetView>() && !item.GetComponent<ItemDrop>() && !item.GetComponent<Character>())
+			if (leftover && leftover.GetComponent<ZNetView>() && !leftover.GetComponent<ItemDrop>() && !leftover.GetComponent<Character>())
 			{
-				remains.Add(item.name.GetStableHashCode());
+				remains.Add(leftover.name.GetStableHashCode());
 			}
 		}
 	}
@@ -830,7 +830,6 @@ internal class LocationObjects
 				location.m_prefab.Release();
 			}
 			yield return null;
-			location = null;
 		}
 		foreach (var pair in newRooms)
 		{
@@ -1011,10 +1010,10 @@ internal class LocationObjects
 			spawned[j] = template.view.gameObject.activeSelf;
 			if (template.supports.Length != 0)
 			{
-				var clouds = held[j] = new bool[template.supports.Length];
-				for (int k = 0; k < clouds.Length; k++)
+				var active = held[j] = new bool[template.supports.Length];
+				for (int k = 0; k < active.Length; k++)
 				{
-					clouds[k] = template.supports[k].gameObject.activeSelf;
+					active[k] = template.supports[k].gameObject.activeSelf;
 				}
 			}
 		}
@@ -1151,7 +1150,7 @@ internal class LocationObjects
 		{
 			yield return null;
 		}
-		foreach (var (prefab, position, rotation) in placed)
+		foreach (var (zdo, position, rotation) in placed)
 		{
 			if (reading.Slow)
 			{
@@ -1159,29 +1158,29 @@ internal class LocationObjects
 			}
 			reading.at = "rolling a place";
 			// Generator ZDOs destroyed or changed since sorting are skipped.
-			if (!prefab.Valid)
+			if (!zdo.Valid)
 			{
 				continue;
 			}
-			if (!generatorPrefabs.TryGetValue(prefab.GetPrefab(), out var generator))
+			if (!generatorPrefabs.TryGetValue(zdo.GetPrefab(), out var generator))
 			{
 				continue;
 			}
 			// The seed comes from the corner with each coordinate truncated to an int: corner
 			// (10.7, 2.3, -5.9) gives 10*4271 + 2*9187 - 5*2134 = 50414, plus GeneratorSeed when
 			// the generator adds its base seed.
-			var corner = (generator.m_useCustomInteriorTransform ? (position - prefab.GetPosition()) : position);
+			var corner = (generator.m_useCustomInteriorTransform ? (position - zdo.GetPosition()) : position);
 			var seed = (int)corner.x * 4271 + (int)corner.y * 9187 + (int)corner.z * 2134;
 			if (generator.m_addBaseSeedToRandomSpawn)
 			{
-				seed += GeneratorSeed(prefab.GetPosition());
+				seed += GeneratorSeed(zdo.GetPosition());
 			}
 			var source = new Source
 			{
 				name = roomName,
 				position = position,
-				anchor = prefab.GetPosition(),
-				generator = prefab.GetPrefab()
+				anchor = zdo.GetPosition(),
+				generator = zdo.GetPrefab()
 			};
 			var spawned = new bool[templates.Count];
 			var held = new bool[templates.Count][];
@@ -1323,17 +1322,17 @@ internal class LocationObjects
 	/// </summary>
 	private IEnumerator ReplayLocation(ZoneSystem.ZoneLocation location, int key, List<ZDO> proxies, Reading reading)
 	{
-		var enabled = Listed(location);
+		var listed = Listed(location);
 		var locationHash = PrefabName(location.m_prefab).GetStableHashCode();
 		var asset = location.m_prefab.Asset;
 		var root = asset.GetComponent<Location>();
 		var biome = (root ? root.m_biome : Heightmap.Biome.None);
-		var source = PrefabName(location.m_prefab);
+		var name = PrefabName(location.m_prefab);
 		var rootPosition = Vector3.zero;
 		var rootRotation = Quaternion.identity;
 		var views = Utils.GetEnabledComponentsInChildren<ZNetView>(asset);
 		var templates = new List<Template>();
-		var parts = ReadTemplates(views, enabled, templates, reading, delegate
+		var parts = ReadTemplates(views, listed, templates, reading, delegate
 		{
 			rootPosition = asset.transform.position;
 			rootRotation = asset.transform.rotation;
@@ -1362,8 +1361,6 @@ internal class LocationObjects
 		}
 		foreach (var proxy in proxies)
 		{
-			var placed = default(Vector3);
-			var rotation = Quaternion.identity;
 			if (!proxy.Valid || proxy.GetPrefab() != proxyPrefab || proxy.GetInt(ZDOVars.s_location, 0) != key)
 			{
 				continue;
@@ -1379,8 +1376,8 @@ internal class LocationObjects
 				}
 			}
 			reading.at = "rolling a place";
-			placed = proxy.GetPosition();
-			rotation = PlacedRotation(proxy);
+			var placed = proxy.GetPosition();
+			var rotation = PlacedRotation(proxy);
 			var proxyKey = ProxyKey(proxy, locationHash);
 			var spawned = new bool[templates.Count];
 			var held = new bool[templates.Count][];
@@ -1417,9 +1414,9 @@ internal class LocationObjects
 				UnityEngine.Random.state = restore;
 			}
 			reading.at = "a place's slots";
-			var source2 = new Source
+			var source = new Source
 			{
-				name = source,
+				name = name,
 				position = placed,
 				anchor = placed
 			};
@@ -1429,12 +1426,12 @@ internal class LocationObjects
 				{
 					var template = templates[i];
 					var position = placed + rotation * template.local;
-					source2.slots.Add(new Slot
+					source.slots.Add(new Slot
 					{
 						prefab = template.prefab,
 						position = position,
 						rotation = rotation * template.rotation,
-						source = source,
+						source = name,
 						key = Key(template.prefabName, position),
 						snaps = template.snaps,
 						snapOffset = template.snapOffset,
@@ -1447,7 +1444,7 @@ internal class LocationObjects
 					yield return null;
 				}
 			}
-			Add(proxyKey, source2);
+			Add(proxyKey, source);
 		}
 	}
 }
