@@ -150,32 +150,32 @@ namespace ResourceRegrowth
 					$"({ground.m_width} by {ground.m_scale}{(ground.IsDistantLod ? ", distant" : "")}); they stay where they are.");
 				return false;
 			}
-			var capsules = new List<Vector3[]>();
+			var pieces = new List<Vector3[]>();
 			// Each collider's vertices go from its own local space to world space and then into
 			// the fractured root's local space, so they can later be scaled and turned as the
 			// saved object is.
-			Matrix4x4 intoWhole = fractured.transform.worldToLocalMatrix;
+			Matrix4x4 intoFractured = fractured.transform.worldToLocalMatrix;
 			foreach (Collider collider in fractured.GetComponentsInChildren<Collider>())
 			{
 				var mesh = collider as MeshCollider;
 				if (!mesh || !mesh.sharedMesh || !mesh.sharedMesh.isReadable)
 				{
-					RegrowthPlugin.Log.LogWarning($"{shape.Section} OverDeepestHole: piece {capsules.Count} of " +
+					RegrowthPlugin.Log.LogWarning($"{shape.Section} OverDeepestHole: piece {pieces.Count} of " +
 						$"{shape.Fractured} has no mesh to read; they stay where they are.");
 					return false;
 				}
 				// Into the fractured prefab's own space.
 				Vector3[] vertices = mesh.sharedMesh.vertices;
 				for (int i = 0; i < vertices.Length; i++)
-					vertices[i] = intoWhole.MultiplyPoint3x4(collider.transform.TransformPoint(vertices[i]));
-				capsules.Add(vertices);
+					vertices[i] = intoFractured.MultiplyPoint3x4(collider.transform.TransformPoint(vertices[i]));
+				pieces.Add(vertices);
 			}
-			if (capsules.Count == 0)
+			if (pieces.Count == 0)
 			{
 				RegrowthPlugin.Log.LogWarning($"{shape.Section} OverDeepestHole: {shape.Fractured} has no pieces; they stay where they are.");
 				return false;
 			}
-			shape.pieces = capsules;
+			shape.pieces = pieces;
 			shape.wholeScale = whole.transform.localScale.x;
 			shape.fracturedScale = fractured.transform.localScale.x;
 			// These grid settings are shared by every shape; whichever shape is readied last sets
@@ -238,13 +238,13 @@ namespace ResourceRegrowth
 				// reach ends up as the largest squared horizontal distance of any piece point from
 				// the centre; its root sets the radius for the slope fit.
 				float minX, maxX, minZ, maxZ, reach = 0f;
-				Quaternion norths = Quaternion.Euler(upright);
+				Quaternion uprightTurn = Quaternion.Euler(upright);
 				minX = minZ = float.MaxValue;
 				maxX = maxZ = float.MinValue;
-				foreach (Vector3[] capsule in pieces)
-					foreach (Vector3 point in capsule)
+				foreach (Vector3[] piece in pieces)
+					foreach (Vector3 point in piece)
 					{
-						Vector3 placed = position + norths * Vector3.Scale(made, point);
+						Vector3 placed = position + uprightTurn * Vector3.Scale(made, point);
 						minX = Mathf.Min(minX, placed.x);
 						maxX = Mathf.Max(maxX, placed.x);
 						minZ = Mathf.Min(minZ, placed.z);
@@ -267,8 +267,8 @@ namespace ResourceRegrowth
 					if (wanted > maxTilt)
 						fit = Quaternion.AngleAxis(maxTilt, Vector3.Cross(Vector3.up, fit).normalized) * Vector3.up;
 					// The angles the game will hold it at.
-					Vector3 could = Saved((Quaternion.FromToRotation(Vector3.up, fit) * norths).eulerAngles);
-					if (Quaternion.Angle(Quaternion.Euler(could), norths) >= 1f)
+					Vector3 could = Saved((Quaternion.FromToRotation(Vector3.up, fit) * uprightTurn).eulerAngles);
+					if (Quaternion.Angle(Quaternion.Euler(could), uprightTurn) >= 1f)
 					{
 						turn = could;
 						tilted = Mathf.Min(wanted, maxTilt);
@@ -281,13 +281,12 @@ namespace ResourceRegrowth
 			// With two forms, each piece is placed twice, first as turned and then as saved, so a
 			// piece is judged by its worse placement.
 			int saves = saved == turn ? 1 : 2;
-			Vector3 floor = saved;
 			world.Clear();
 			ends.Clear();
 			float minX2 = float.MaxValue, maxX2 = float.MinValue, minZ2 = float.MaxValue, maxZ2 = float.MinValue;
 			for (int save = 0; save < saves; save++)
 			{
-				Quaternion turning = Quaternion.Euler(save == 0 ? turn : floor);
+				Quaternion turning = Quaternion.Euler(save == 0 ? turn : saved);
 				for (int piece = 0; piece < pieces.Count; piece++)
 				{
 					// The health check is the same in both passes, so piece indexes in `overs`
@@ -321,7 +320,7 @@ namespace ResourceRegrowth
 			need = float.MinValue;
 			int firstWorld = 0;
 			// The number of kept pieces in one form; entries past it belong to the saved form.
-			int modelPoints = ends.Count / saves;
+			int modelPieces = ends.Count / saves;
 			for (int piece = 0; piece < ends.Count; piece++)
 			{
 				int end = ends[piece];
@@ -341,8 +340,8 @@ namespace ResourceRegrowth
 				// Per piece, the lesser of its reaches over both turns.
 				if (overs != null)
 				{
-					if (piece < modelPoints) overs.Add(bestReach);
-					else overs[piece - modelPoints] = Mathf.Min(overs[piece - modelPoints], bestReach);
+					if (piece < modelPieces) overs.Add(bestReach);
+					else overs[piece - modelPieces] = Mathf.Min(overs[piece - modelPieces], bestReach);
 				}
 				firstWorld = end;
 			}
