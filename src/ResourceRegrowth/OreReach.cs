@@ -712,7 +712,7 @@ namespace ResourceRegrowth
 					bool touched = false;
 					if (modifier.level)
 					{
-						float radius = (float)((double)modifier.levelRadius / scale);
+						float radius = modifier.levelRadius / scale;
 						int steps = Mathf.CeilToInt(radius);
 						// Within the square of steps around the centre, a square term levels every
 						// vertex, while a round one levels only those within the radius.
@@ -737,7 +737,7 @@ namespace ResourceRegrowth
 							// the way.
 							float t = distance / radius;
 							t = modifier.smoothPower != 3f ? Mathf.Pow(t, modifier.smoothPower) : (float)((double)t * t * t);
-							after = DUtils.Lerp(after, level, (float)(1d - t));
+							after = DUtils.Lerp(after, level, 1f - t);
 							touched = true;
 						}
 					}
