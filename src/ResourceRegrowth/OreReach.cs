@@ -192,7 +192,7 @@ namespace ResourceRegrowth
 		/// Set to false at the start of Measure and to true by Bound, so after a measure it says
 		/// whether any group of overlapping locations was bounded rather than paired.
 		/// </summary>
-		public static bool LastBound { get; private set; } // whether the last measure took the bound rather than every pairing
+		public static bool LastBound { get; private set; }
 
 		// margin: how far the pieces should reach below the ground. With maxTilt above
 		// zero, the model is turned from `upright` toward the ground's slope, at most
@@ -756,13 +756,13 @@ namespace ResourceRegrowth
 			/// maybe: it may not be in effect when the location is placed. Such a term comes from
 			/// under a random or networked object.
 			/// </summary>
-			public bool level, square, smooth, maybe; // maybe: it may not be in effect when the location is placed
+			public bool level, square, smooth, maybe;
 			public float levelRadius, smoothRadius, smoothPower, levelOffset;
 			/// <summary>
 			/// The larger of the enabled radii. It sizes each location's box in Levelled and each
 			/// term's walk in Apply.
 			/// </summary>
-			public float reach;  // its widest circle
+			public float reach;
 			public int sortOrder;
 		}
 
