@@ -472,18 +472,18 @@ namespace ResourceRegrowth
 
             // With a ground limit, the upright measure returns the needed height and the room the
             // ground leaves. The shared overs list is passed in and read afterwards by OutOfReach.
-            OreReach.Result count = OreReach.Measure(k.shape, zdo, margin, up, 0, upright,
-                under, overs, out float need, out byLocation, out Vector3 same, out _, out float roomSame);
+            OreReach.Result uprightResult = OreReach.Measure(k.shape, zdo, margin, up, 0, upright,
+                under, overs, out float need, out byLocation, out _, out _, out float roomSame);
             bounded = OreReach.LastBound;
             // Not done, or nothing needed: the upright result stands with no raise.
-            if (count != OreReach.Result.Done || need <= 0) return count;
+            if (uprightResult != OreReach.Result.Done || need <= 0) return uprightResult;
             // What is raised is cut to the room the ground leaves, and what is still out of reach is left as it is.
             target = Capped(need, roomSame);
             capped = target < need;
             outOfReach = OutOfReach(margin, target);
             // Where pieces are still out of reach, a tilt to the slope is measured too, and taken only where it
             // leaves fewer of them out of reach.
-            if (maxTilt <= 0 || outOfReach == 0) return count;
+            if (maxTilt <= 0 || outOfReach == 0) return uprightResult;
             OreReach.Result turned = OreReach.Measure(k.shape, zdo, margin, up,
                 maxTilt, upright, under, overs, out float needTilt, out bool byLocationTilt,
                 out Vector3 tilting, out float tiltDegrees, out float roomTilt);
@@ -491,14 +491,14 @@ namespace ResourceRegrowth
             // The tilt is dropped when it is not done or turns nothing. It is also dropped when
             // its room is below both zero and the upright room: with an upright room of 0.5, a
             // tilted room of -0.2 is dropped, while with an upright room of -1 it is kept.
-            if (turned != OreReach.Result.Done || tilting == upright || roomTilt < Mathf.Min(0, roomSame)) return count;
+            if (turned != OreReach.Result.Done || tilting == upright || roomTilt < Mathf.Min(0, roomSame)) return uprightResult;
             float targetTilt = Capped(needTilt, roomTilt);
             int outTilt = OutOfReach(margin, targetTilt);
             // A tie keeps the deposit upright: 2 pieces short either way stays upright.
-            if (outTilt >= outOfReach) return count;
+            if (outTilt >= outOfReach) return uprightResult;
             target = targetTilt; turn = tilting; tilted = tiltDegrees; capped = targetTilt < needTilt;
             outOfReach = outTilt; byLocation = byLocationTilt; bounded = boundedTilt;
-            return count;
+            return uprightResult;
         }
 
         // The need is capped to the room the ground allows, and never below none.
@@ -545,7 +545,7 @@ namespace ResourceRegrowth
         /// an even count the upper middle is taken, so 1, 2, 4, 7 shows 4. An empty list gives an
         /// empty string.
         /// </summary>
-        internal static string bi(List<float> list, string unit = " m")
+        internal static string Spread(List<float> list, string unit = " m")
         {
             list.Sort(); return list.Count == 0 ? "" : $" by {list[0]:0.0}–{list[list.Count - 1]:0.0}{unit}, median {list[list.Count / 2]:0.0}";
         }
@@ -560,10 +560,10 @@ namespace ResourceRegrowth
             string maybe = b.dryRun ? " would be" : "";
             RegrowthPlugin.Log.LogInfo((b.dryRun ? "Dry run: " : "") + $"{k.name} over the deepest hole ("
                 + (b.margin >= 0 ? $"{b.margin:0.##} m" : "off") + $", {k.section} OverDeepestHole): "
-                + $"{b.measured} measured, {b.up.Count}{maybe} raised{OreDeposits.bi(b.up)}, {b.down.Count}{maybe} lowered back{OreDeposits.bi(b.down)}, {b.enough} "
+                + $"{b.measured} measured, {b.up.Count}{maybe} raised{Spread(b.up)}, {b.down.Count}{maybe} lowered back{Spread(b.down)}, {b.enough} "
                 + (b.under >= 0 ? "left as they stand" : "high enough")
                 + (b.tilt > 0 || b.tilted.Count > 0 || b.upright > 0
-                    ? $", {b.tilted.Count}{maybe} tilted to the slope (at most {b.tilt:0} degrees, {k.section} FollowSlope){OreDeposits.bi(b.tilted, " degrees")}"
+                    ? $", {b.tilted.Count}{maybe} tilted to the slope (at most {b.tilt:0} degrees, {k.section} FollowSlope){Spread(b.tilted, " degrees")}"
                     + (b.upright > 0 ? $", {b.upright}{maybe} stood as the game turned them" : "")
                     : "")
                 + (b.under >= 0 && b.margin >= 0

@@ -28,7 +28,7 @@ namespace ResourceRegrowth.Tests
             Assert.Equal("LocationObject:Rock_4:12.3:5.0:-7.1", LocationObjects.Key("Rock 4", new Vector3(12.34f, 5f, -7.06f)));
             Assert.True(OreReach.Saved(new Vector3(0.3f, 45.7f, 359.6f)) == new Vector3(0f, 45.5f, 0f));
             Assert.True(OreReach.Saved(new Vector3(10f, 45.7f, 0f)) == new Vector3(10f, 45.5f, 0f));
-            Assert.Equal(" by 1.0–7.0 m, median 4.0", OreDeposits.bi(new List<float> { 7, 1, 4, 2 }));
+            Assert.Equal(" by 1.0–7.0 m, median 4.0", OreDeposits.Spread(new List<float> { 7, 1, 4, 2 }));
         }
 
         [Fact]
