@@ -16,22 +16,3 @@ namespace System.Runtime.CompilerServices
         { }
     }
 }
-
-#pragma warning disable
-namespace Microsoft.CodeAnalysis
-{
-    internal sealed class EmbeddedAttribute : System.Attribute { }
-}
-namespace System.Runtime.CompilerServices
-{
-    /// <summary>
-    /// Declared locally so the compiler can emit this attribute when the target framework lacks it.
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
-    sealed class RefSafetyRulesAttribute : System.Attribute
-    {
-        public readonly int Version;
-
-        public RefSafetyRulesAttribute(int version) => Version = version;
-    }
-}
