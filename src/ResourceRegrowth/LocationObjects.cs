@@ -498,7 +498,7 @@ internal class LocationObjects
 	/// </summary>
 	private static IEnumerable<Vector2s> ZonesAround(Vector3 position, float half)
 	{
-		var min = ZoneSystem.GetZone(position + new Vector3(0f - half, 0f, 0f - half));
+		var min = ZoneSystem.GetZone(position + new Vector3(-half, 0f, -half));
 		var max = ZoneSystem.GetZone(position + new Vector3(half, 0f, half));
 		for (int y = min.y; y <= max.y; y++)
 		{
@@ -563,7 +563,7 @@ internal class LocationObjects
 		}
 		var destructible = prefab.GetComponent<Destructible>();
 		var treeBase = prefab.GetComponent<TreeBase>();
-		foreach (var leftover in new GameObject?[2]
+		foreach (var leftover in new GameObject?[]
 		{
 			destructible ? destructible.m_spawnWhenDestroyed : null,
 			treeBase ? treeBase.m_stubPrefab : null
@@ -621,7 +621,7 @@ internal class LocationObjects
 	/// </summary>
 	private static bool InstanceAt(Vector3 position, ref ZoneSystem.LocationInstance instance)
 	{
-		foreach (var probe in new Vector3[5]
+		foreach (var probe in new Vector3[]
 		{
 			position,
 			position + new Vector3(0.5f, 0f, 0f),
